@@ -1,0 +1,124 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using TaltaTor.RevitAddin.Integrations.Revit.Models.Enums;
+using TaltaTor.RevitAddin.Integrations.Revit.Models.Exceptions;
+using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests.LoadFamilies;
+
+namespace TaltaTor.RevitAddin.Integrations.Revit.RevitIntegration.ExternalEvents.LoadFamily;
+
+internal static class LoadFamilyService
+{
+    internal static FamilySymbol LoadFamily(LoadFamilyCommand command, Document doc)
+    {
+        using (var transaction = new Transaction(doc))
+        {
+            Autodesk.Revit.DB.Family? loadedFamily = null;
+            transaction.Start("Load Family");
+
+            bool loadResult = false;
+            Autodesk.Revit.DB.Family? family = null;
+
+            try
+            {
+                loadResult = doc.LoadFamily(command.FilePath, out family);
+            }
+            catch (Exception ex)
+            {
+                throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily, ex);
+            }
+
+            if (loadResult)
+            {
+                var commintResult = transaction.Commit();
+                if (TransactionStatus.Committed == commintResult)
+                    loadedFamily = family;
+            }
+            else
+            {
+                // family already in the document
+                loadedFamily = GetFamilyByName(Path.GetFileNameWithoutExtension(command.FilePath), doc);
+            }
+
+            if (loadedFamily is null)
+                throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily, new Exception("GetFamilyByName returned null for FilePath: " + command.FilePath));
+
+            var symbolId = loadedFamily.GetFamilySymbolIds().Last();
+
+            var familySymbol = doc.GetElement(symbolId) as Autodesk.Revit.DB.FamilySymbol;
+            if (familySymbol is null)
+                throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily);
+
+            return familySymbol;
+        }
+    }
+
+    internal static FamilySymbol LoadFamilySymbols(LoadFamilyCommand command, Document doc)
+    {
+        var familySymbols = new List<FamilySymbol>();
+        bool loaded = false;
+
+        using (var transaction = new Transaction(doc))
+        {
+            transaction.Start("Load Family Symbols");
+
+            foreach (var type in command.Types!)
+            {
+                var loadResult = false;
+                Autodesk.Revit.DB.FamilySymbol? familySymbol = null;
+
+                try
+                {
+                    loadResult = doc.LoadFamilySymbol(command.FilePath, type, out familySymbol);
+                }
+                catch (Exception ex)
+                {
+                    throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily, ex);
+                }
+
+                if (loadResult)
+                {
+                    loaded = true;
+                    familySymbols.Add(familySymbol);
+                    continue;
+                }
+
+                // family symbol already in the document
+                var symbol = GetFamilySymbolByName(type, doc) ?? throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily, new Exception("GetFamilySymbolByName returned null for type: " + type));
+
+                familySymbols.Add(symbol);
+            }
+
+            if (loaded)
+            {
+                var commintResult = transaction.Commit();
+                if (commintResult != TransactionStatus.Committed)
+                    throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily);
+            }
+            
+            return familySymbols.Last();
+        }
+    }
+
+    internal static void PlaceFamilySymbol(FamilySymbol familySymbol, UIDocument uidoc)
+    {
+        uidoc?.PostRequestForElementTypePlacement(familySymbol);
+    }
+
+
+    private static Autodesk.Revit.DB.Family GetFamilyByName(string FamilyName, Document doc)
+    {
+        var collector = new FilteredElementCollector(doc);
+        collector.OfClass(typeof(Autodesk.Revit.DB.Family));
+
+        var family = collector.FirstOrDefault(e => e.Name.Equals(FamilyName)) as Autodesk.Revit.DB.Family;
+        return family;
+    }
+
+    private static Autodesk.Revit.DB.FamilySymbol GetFamilySymbolByName(string FamilySymbolName, Document doc)
+    {
+        var collector = new FilteredElementCollector(doc);
+        collector.OfClass(typeof(Autodesk.Revit.DB.FamilySymbol));
+        var familySymbol = collector.FirstOrDefault(e => e.Name.Equals(FamilySymbolName)) as Autodesk.Revit.DB.FamilySymbol;
+        return familySymbol;
+    }
+}
