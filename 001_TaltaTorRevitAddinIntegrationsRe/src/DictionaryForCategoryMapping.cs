@@ -2,7 +2,6 @@ using TaltaTor.RevitAddin.Integrations.Revit.ExportRevitProject.Dtos;
 using TaltaTor.RevitAddin.Integrations.Revit.Models.Exceptions;
 using TaltaTor.RevitAddin.Integrations.Revit.Utils;
 using System.Text.Json;
-using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests.CategoryMapping;
 using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests.Ifc;
 
 namespace TaltaTor.RevitAddin.Integrations.Revit

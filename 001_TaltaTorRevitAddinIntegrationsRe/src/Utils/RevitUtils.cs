@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
 {
-    internal class RevitUtils
+    internal static class RevitUtils
     {
         private static Dictionary<string, CategoryMappingValue> categoryMappingDictionary;
 
@@ -22,14 +22,14 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
             categoryMappingDictionary = dictionaryMapping.ReadJsonFileToDictionary(categoryMappingFilePath);
         }
 
-        public static string GetParameterValueAsString(Element element, BuiltInParameter paramId)
+        public static string GetParameterValueAsString(this Element element, BuiltInParameter paramId)
         {
             if (element == null) return null;
             var param = element.get_Parameter(paramId);
             return param?.AsString() ?? param?.AsValueString();
         }
 
-        public static string GetTypeParameterValueAsString(Element element, BuiltInParameter paramId)
+        public static string GetTypeParameterValueAsString(this Element element, BuiltInParameter paramId)
         {
             var typeParam = element.get_Parameter(BuiltInParameter.ELEM_TYPE_PARAM);
             if (typeParam != null)

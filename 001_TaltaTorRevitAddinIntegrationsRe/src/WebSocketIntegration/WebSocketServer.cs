@@ -96,7 +96,7 @@ public static class WebSocketServer
 
 		_documentState = documentState;
 
-		return oldDocumentState != _documentState ? SendDocumentState() : Task.CompletedTask;
+		return !_documentState.Equals(oldDocumentState) ? SendDocumentState() : Task.CompletedTask;
 	}
 
 	private static Task SendDocumentState()

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI.Events;
-using TaltaTor.RevitAddin.Integrations.Revit.Log;
 using TaltaTor.RevitAddin.Integrations.Revit.RevitIntegration.RevitEventHandlers.Helpers;
 
 namespace TaltaTor.RevitAddin.Integrations.Revit.RevitIntegration.RevitEventHandlers
