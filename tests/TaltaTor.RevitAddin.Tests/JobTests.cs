@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Text.Json;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using TaltaTor.RevitAddin.Integrations.Revit.RevitIntegration.ExternalCommands;
 using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests;
 using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Responses;
 using Xunit;
@@ -25,6 +27,22 @@ public class JobTests
         Assert.Equal("24.0.0.0", addIn.Desktop.Headers["x-revit-version-build"]);
         Assert.Equal("English_USA", addIn.Desktop.Headers["x-revit-language"]);
         Assert.Equal(JsonValueKind.Null, addIn.FirstDocumentState.GetProperty("active_document").ValueKind);
+    }
+
+    [Fact]
+    public void LaunchStartsTheProgramTheSettingNamesOrFailsWithAMessage()
+    {
+        string Launch(string program)
+        {
+            Environment.SetEnvironmentVariable("TALTATOR_DESKTOP_APP", program);
+            var message = "";
+            var result = new OpenDesktopAppCommand().Execute(new ExternalCommandData(addIn.UI), ref message, null);
+            return result + " " + message;
+        }
+
+        Assert.Equal("Succeeded ", Launch("/bin/true"));
+        Assert.StartsWith("Failed The environment variable TALTATOR_DESKTOP_APP", Launch(null));
+        Assert.Matches("^Failed .", Launch("/no/such/program"));
     }
 
     [Fact]
