@@ -78,6 +78,20 @@ public sealed class AddIn : IDisposable
     // Runs the raised external events, as the host does in its idle time.
     public void Idle() => ExternalEvent.RunQueued(UI);
 
+    // Idles until the message comes: a request's event is raised after its Received is sent.
+    public JsonElement IdleUntil(Guid id, Guid messageTypeId)
+    {
+        for (var tries = 0; ; tries++)
+        {
+            Idle();
+            var payload = Next(id, messageTypeId, 100);
+            if (payload != null || tries == 150)
+            {
+                return payload.Value;
+            }
+        }
+    }
+
     // A copy of the samples in a folder of its own.
     public static string CopySamples()
     {

@@ -66,9 +66,8 @@ public class ErrorPathTests
             job_id = Guid.NewGuid(),
             files = new[] { new { file_id = Guid.NewGuid(), file_path = Path.Combine(folder, "broken.rfa") } },
         }));
-        addIn.Progress(addIn.Desktop.Send(RequestMessageTypeIds.StartProcessRfaFiles, "{}"), 1);
-        addIn.Idle();
-        var payload = addIn.Next(queued, ResponseMessageTypeIds.RfaParse).Value;
+        addIn.Desktop.Send(RequestMessageTypeIds.StartProcessRfaFiles, "{}");
+        var payload = addIn.IdleUntil(queued, ResponseMessageTypeIds.RfaParse);
         Assert.False(payload.GetProperty("success").GetBoolean());
         Assert.True(payload.GetProperty("completed").GetBoolean());
         Assert.NotEmpty(payload.GetProperty("error").GetProperty("exception_type").GetString());

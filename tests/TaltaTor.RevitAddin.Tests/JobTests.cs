@@ -134,10 +134,9 @@ public class JobTests
         var cancelled = Files("table.rfa");
         var cancelledId = addIn.Desktop.Send(RequestMessageTypeIds.EnqueueRfaFiles, cancelled);
         addIn.Progress(addIn.Desktop.Send(RequestMessageTypeIds.CancelProcessRfaFiles, cancelled), 1);
-        addIn.Progress(addIn.Desktop.Send(RequestMessageTypeIds.StartProcessRfaFiles, "{}"), 1);
-        addIn.Idle();
+        addIn.Desktop.Send(RequestMessageTypeIds.StartProcessRfaFiles, "{}");
 
-        var door = addIn.Next(queued, ResponseMessageTypeIds.RfaParse).Value;
+        var door = addIn.IdleUntil(queued, ResponseMessageTypeIds.RfaParse);
         Assert.True(door.GetProperty("success").GetBoolean());
         Assert.Equal((1, 2, false), (door.GetProperty("current_count").GetInt32(), door.GetProperty("total_count").GetInt32(), door.GetProperty("completed").GetBoolean()));
         var info = door.GetProperty("family_info");

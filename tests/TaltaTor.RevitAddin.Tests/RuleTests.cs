@@ -1,9 +1,16 @@
+using System.Collections.Concurrent;
 using System.Globalization;
+using System.IO.Compression;
+using System.Net;
+using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
+using Microsoft.ApplicationInsights;
+using Microsoft.ApplicationInsights.DataContracts;
+using TaltaTor.RevitAddin.Integrations.Revit.ApplicationInsights;
 using TaltaTor.RevitAddin.Integrations.Revit;
 using TaltaTor.RevitAddin.Integrations.Revit.ExportRevitProject.Dtos;
 using TaltaTor.RevitAddin.Integrations.Revit.Utils;
@@ -30,7 +37,7 @@ public class RuleTests
         var document = Open(@"{'elements': [{'id': 5, 'class': 'View3D'},
             {'id': 20, 'class': 'Material', 'color': [255, 0, 0]},
             {'id': 21, 'class': 'Material', 'color': [0, 0, 255], 'transparency': 50, 'appearanceAssetId': 22},
-            {'id': 22, 'class': 'AppearanceAssetElement', 'texture': {'path': 'glass.png', 'scaleX': 0.5, 'scaleY': 0.25}},
+            {'id': 22, 'class': 'AppearanceAssetElement', 'diffuse': [0.2, 0.4, 0.6], 'texture': {'path': 'glass.png', 'scaleX': 0.5, 'scaleY': 0.25}},
             {'id': 30, 'class': 'Element', 'category': 'OST_GenericModel', 'meshes': [
                 {'materialId': 20, 'points': [[0, 0, 0], [1, 0, 0], [0, 1, 0]], 'facets': [[0, 1, 2]], 'uvs': [[0, 0], [1, 0], [0, 1]]},
                 {'materialId': 21, 'points': [[1, 0, 0], [0, 1, 0], [1, 1, 0]], 'facets': [[0, 2, 1]], 'uvs': [[0, 0], [3.280839895, 0], [0, 3.280839895]]},
@@ -51,6 +58,10 @@ public class RuleTests
         Assert.Equal(new[] { "newmtl 00FF0000", "newmtl 320000FF-glass.png" }, mtl.Where(l => l.StartsWith("newmtl")));
         Assert.Contains("map_Kd glass.png", mtl);
         Assert.Contains("d 0.5", mtl);
+
+        var glass = RevitViewUtils.GetMaterialColor(document, (Material)document.GetElement(new ElementId(21)));
+        Assert.Equal((51, 102, 153), (glass.Red, glass.Green, glass.Blue));
+        Assert.False(RevitViewUtils.GetMaterialColor(document, (Material)document.GetElement(new ElementId(20))).IsValid);
     }
 
     [Fact]
@@ -123,6 +134,42 @@ public class RuleTests
         Assert.Null(GetCommonProperties.GetFireRating(Get(1)));
         Assert.Equal("Exterior", GetCommonProperties.GetFunction(Get(8)).Value);
         Assert.Null(GetCommonProperties.GetFunction(Get(6)));
+    }
+
+    [Fact]
+    public void TelemetryGoesOutWithTheOperationIdOnlyWhereAConnectionStringIsSet()
+    {
+        var client = (TelemetryClient)typeof(TelemetryService).GetField("telemetryClient", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var port = new Random().Next(20000, 30000);
+        var endpoint = new HttpListener();
+        endpoint.Prefixes.Add($"http://127.0.0.1:{port}/");
+        endpoint.Start();
+        var received = new ConcurrentQueue<string>();
+        _ = Task.Run(() =>
+        {
+            while (endpoint.IsListening)
+            {
+                var context = endpoint.GetContext();
+                received.Enqueue(new StreamReader(new GZipStream(context.Request.InputStream, CompressionMode.Decompress)).ReadToEnd());
+                context.Response.Close();
+            }
+        });
+        var id = Guid.NewGuid();
+        client.TelemetryConfiguration.TelemetryChannel.EndpointAddress = $"http://127.0.0.1:{port}/v2/track";
+        TelemetryService.TrackException(new InvalidOperationException("unsent"), id);
+        client.Flush();
+        Assert.DoesNotContain(received, r => r.Contains(id.ToString()));
+
+        client.TelemetryConfiguration.ConnectionString = $"InstrumentationKey={Guid.NewGuid()};IngestionEndpoint=http://127.0.0.1:{port}/";
+        TelemetryService.TrackException(new InvalidOperationException("sent"), id);
+        TelemetryService.TrackRequest(new RequestTelemetry("LoadFamilyCommand", DateTimeOffset.UtcNow, TimeSpan.Zero, "500", false), id);
+        client.Flush();
+        var sent = string.Join("\n", received);
+        Assert.Contains("\"ai.operation.id\":\"" + id + "\"", sent);
+        Assert.Contains("\"message\":\"sent\"", sent);
+        Assert.Contains("\"name\":\"LoadFamilyCommand\"", sent);
+        Assert.DoesNotContain("unsent", sent);
+        endpoint.Stop();
     }
 
     [Fact]
