@@ -24,11 +24,6 @@ public class DesktopAppServer : IDisposable
     /// <summary>The request headers of the last connection.</summary>
     public NameValueCollection Headers { get; private set; } = new NameValueCollection();
 
-    public bool IsConnected
-    {
-        get { lock (gate) return session != null; }
-    }
-
     public void Start() => server.Start();
 
     public void Stop()
@@ -38,23 +33,6 @@ public class DesktopAppServer : IDisposable
     }
 
     public void Dispose() => Stop();
-
-    /// <summary>Waits until a client is connected; true if one is.</summary>
-    public bool WaitForConnection(TimeSpan timeout)
-    {
-        var end = DateTime.UtcNow + timeout;
-        lock (gate)
-        {
-            while (session == null)
-            {
-                var left = end - DateTime.UtcNow;
-                if (left <= TimeSpan.Zero)
-                    return false;
-                Monitor.Wait(gate, left);
-            }
-            return true;
-        }
-    }
 
     /// <summary>Takes the first received message that matches (any if match is null), waiting for it up to the timeout; null if none came.</summary>
     public string WaitForMessage(Func<string, bool> match, TimeSpan timeout)
@@ -111,7 +89,6 @@ public class DesktopAppServer : IDisposable
             {
                 Owner.Headers = headers;
                 Owner.session = this;
-                Monitor.PulseAll(Owner.gate);
             }
         }
 

@@ -326,7 +326,6 @@ namespace Autodesk.Revit.DB
     // Names the add-in uses; the numbers are this stand-in's own.
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_Walls = -2000100,
         OST_Floors,
         OST_Roofs,
@@ -342,12 +341,10 @@ namespace Autodesk.Revit.DB
         OST_GenericModel,
         OST_Parts,
         OST_Rooms,
-        OST_Lines,
     }
 
     public enum BuiltInParameter
     {
-        INVALID = -1,
         ELEM_TYPE_PARAM = -1000100,
         FAMILY_LEVEL_PARAM,
         STAIRS_BASE_LEVEL_PARAM,

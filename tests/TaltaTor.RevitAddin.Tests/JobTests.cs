@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using TaltaTor.RevitAddin.Integrations.Revit;
 using TaltaTor.RevitAddin.Integrations.Revit.RevitIntegration.ExternalCommands;
 using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests;
 using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Responses;
@@ -27,6 +28,7 @@ public class JobTests
         Assert.Equal("24.0.0.0", addIn.Desktop.Headers["x-revit-version-build"]);
         Assert.Equal("English_USA", addIn.Desktop.Headers["x-revit-language"]);
         Assert.Equal(JsonValueKind.Null, addIn.FirstDocumentState.GetProperty("active_document").ValueKind);
+        Assert.Equal(Result.Succeeded, new Startup().OnShutdown(null));
     }
 
     [Fact]
