@@ -74,14 +74,12 @@ namespace Autodesk.Revit.DB
 
             var root = document.data;
             document.DisplayUnitSystem = root.Str("units") == "IMPERIAL" ? DisplayUnit.IMPERIAL : DisplayUnit.METRIC;
-            if (root.TryGetProperty("elements", out var items))
+            // Only DB's types: asking a UI type under Mono would load WPF.
+            var classes = typeof(Element).Assembly.GetTypes().Where(t => t.Namespace?.StartsWith("Autodesk.Revit.DB") == true && typeof(Element).IsAssignableFrom(t)).ToDictionary(t => t.Name);
+            foreach (var item in root.Items("elements"))
             {
-                foreach (var item in items.EnumerateArray())
-                {
-                    var name = item.Str("class") ?? nameof(Element);
-                    var type = typeof(Element).Assembly.GetTypes().FirstOrDefault(t => t.Name == name && typeof(Element).IsAssignableFrom(t)) ?? typeof(Element);
-                    document.Add((Element)Activator.CreateInstance(type, true), item);
-                }
+                var type = classes.TryGetValue(item.Str("class") ?? "", out var found) ? found : typeof(Element);
+                document.Add((Element)Activator.CreateInstance(type, true), item);
             }
 
             if (root.TryGetProperty("family", out var family))
@@ -132,7 +130,7 @@ namespace Autodesk.Revit.DB
         {
             family = null;
             var familyName = Path.GetFileNameWithoutExtension(filename);
-            if (elements.Values.OfType<Family>().Any(f => f.Name == familyName))
+            if (FindFamily(familyName) != null)
             {
                 return false;
             }
@@ -151,7 +149,7 @@ namespace Autodesk.Revit.DB
         {
             symbol = null;
             var familyName = Path.GetFileNameWithoutExtension(filename);
-            var family = elements.Values.OfType<Family>().FirstOrDefault(f => f.Name == familyName);
+            var family = FindFamily(familyName);
             if (family != null && family.GetFamilySymbolIds().Any(id => GetElement(id).Name == symbolName))
             {
                 return false;
@@ -167,6 +165,8 @@ namespace Autodesk.Revit.DB
             symbol = AddSymbol(family ?? AddFamily(familyName, source), symbolName, parameters);
             return true;
         }
+
+        Family FindFamily(string familyName) => elements.Values.OfType<Family>().FirstOrDefault(f => f.Name == familyName);
 
         Family AddFamily(string familyName, Document source)
         {

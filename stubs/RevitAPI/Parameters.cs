@@ -72,9 +72,9 @@ namespace Autodesk.Revit.DB
 
         internal static Parameter Read(string name, JsonElement json)
         {
-            var storage = json.Str("storage");
             var value = json.Get("value") ?? json;
-            return new Parameter(new Definition(name, Id(json.Str("group")), Id(json.Str("spec"))), Kind(value, storage), Value(value, Kind(value, storage)), ReadGuid(json.Str("guid")));
+            var storage = Kind(value, json.Str("storage"));
+            return new Parameter(new Definition(name, Id(json.Str("group")), Id(json.Str("spec"))), storage, Value(value, storage), ReadGuid(json.Str("guid")));
         }
 
         internal static ForgeTypeId Id(string typeId) => typeId == null ? null : new ForgeTypeId(typeId);
