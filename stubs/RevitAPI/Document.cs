@@ -22,17 +22,18 @@
  *     "meshes": [{"materialId": 20, "points": [[x, y, z], ...], "facets": [[0, 1, 2], ...],
  *                 "uvs": [[u, v], ...]}],
  *     and per class: Level "elevation"; View/View3D "isTemplate", "canBePrinted" (default true),
- *     "isPerspective"; Material "color" [r, g, b], "transparency" (0-100), "appearanceAssetId";
- *     AppearanceAssetElement "diffuse" [r, g, b] (0-1) and "texture" {"path", "scaleX", "scaleY"}
- *     (scales in metres); ElementType "familyName"; FamilySymbol "familyId"; HostObjAttributes
+ *     "isPerspective"; RevitLinkInstance "link" (a document file beside this one); Material
+ *     "color" [r, g, b], "transparency" (0-100), "appearanceAssetId"; AppearanceAssetElement
+ *     "diffuse" [r, g, b] (0-1) and "texture" {"path", "scaleX", "scaleY"} (scales in metres);
+ *     ElementType "familyName"; FamilySymbol "familyId"; HostObjAttributes
  *     (WallType, ...) "layers" [{"function", "materialId", "width"}], "structuralMaterialIndex",
  *     "variableLayerIndex"
  *   }]
  * }
  *
  * "class" is a class name of this assembly (Level, Wall, WallType, Floor, RoofBase, FamilyInstance,
- * FamilySymbol, Family, View3D, Material, AppearanceAssetElement, CADLinkType, Room, Stairs,
- * Railing, ModelCurve, ...); any other name gives a plain Element. PARAMETERS maps a
+ * FamilySymbol, Family, View3D, Material, AppearanceAssetElement, CADLinkType, RevitLinkInstance,
+ * Room, Stairs, Railing, ModelCurve, ...); any other name gives a plain Element. PARAMETERS maps a
  * BuiltInParameter name or a parameter name to its value: a string is a String, a number a Double
  * in internal units (feet, radians), true/false an Integer 1/0, {"id": n} an ElementId; or the long
  * form {"value": v, "group": "group:...", "spec": "spec:...", "storage": "Integer", "guid": "..."}.

@@ -197,6 +197,14 @@ namespace Autodesk.Revit.DB
     {
     }
 
+    // A linked model: the document file named by "link", beside the host's file.
+    public class RevitLinkInstance : Element
+    {
+        Document linkDocument;
+
+        internal Document LinkDocument => linkDocument ??= Document.Read(Document.application, Path.Combine(Path.GetDirectoryName(Document.PathName), data.Str("link")));
+    }
+
     public class Level : Element
     {
         public double Elevation => data.Num("elevation");
@@ -341,6 +349,7 @@ namespace Autodesk.Revit.DB
         OST_GenericModel,
         OST_Parts,
         OST_Rooms,
+        OST_RvtLinks,
     }
 
     public enum BuiltInParameter

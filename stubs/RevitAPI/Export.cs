@@ -81,10 +81,15 @@ namespace Autodesk.Revit.DB
 
     public class LinkNode : InstanceNode
     {
-        internal LinkNode(Transform transform)
+        readonly Document document;
+
+        internal LinkNode(Transform transform, Document document)
             : base(transform)
         {
+            this.document = document;
         }
+
+        public Document GetDocument() => document;
     }
 
     public class MaterialNode : RenderNode
@@ -158,28 +163,45 @@ namespace Autodesk.Revit.DB
 
             if (context.OnViewBegin(new ViewNode()) == RenderNodeAction.Proceed)
             {
-                foreach (var element in new FilteredElementCollector(document, view.Id).Where(e => e.meshes.Count > 0))
-                {
-                    if (context.IsCanceled())
-                    {
-                        break;
-                    }
-
-                    if (context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
-                    {
-                        foreach (var mesh in element.meshes)
-                        {
-                            context.OnMaterial(new MaterialNode(mesh.MaterialId));
-                            context.OnPolymesh(new PolymeshTopology(mesh));
-                        }
-                    }
-
-                    context.OnElementEnd(element.Id);
-                }
+                ExportElements(document, view.Id);
             }
 
             context.OnViewEnd(view.Id);
             context.Finish();
+        }
+
+        // A link instance's node is followed by the elements of its linked document.
+        void ExportElements(Document source, ElementId viewId)
+        {
+            foreach (var element in new FilteredElementCollector(source, viewId).Where(e => e.meshes.Count > 0 || e is RevitLinkInstance))
+            {
+                if (context.IsCanceled())
+                {
+                    break;
+                }
+
+                if (context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
+                {
+                    if (element is RevitLinkInstance link)
+                    {
+                        var node = new LinkNode(Transform.Identity, link.LinkDocument);
+                        if (context.OnLinkBegin(node) == RenderNodeAction.Proceed)
+                        {
+                            ExportElements(link.LinkDocument, viewId);
+                        }
+
+                        context.OnLinkEnd(node);
+                    }
+
+                    foreach (var mesh in element.meshes)
+                    {
+                        context.OnMaterial(new MaterialNode(mesh.MaterialId));
+                        context.OnPolymesh(new PolymeshTopology(mesh));
+                    }
+                }
+
+                context.OnElementEnd(element.Id);
+            }
         }
     }
 

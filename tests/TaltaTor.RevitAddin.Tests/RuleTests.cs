@@ -43,7 +43,15 @@ public class RuleTests
                 {'materialId': 21, 'points': [[1, 0, 0], [0, 1, 0], [1, 1, 0]], 'facets': [[0, 2, 1]], 'uvs': [[0, 0], [3.280839895, 0], [0, 3.280839895]]},
                 {'materialId': 20, 'points': [[1, 1, 0], [2, 1, 0], [1, 2, 0]], 'facets': [[0, 1, 2]], 'uvs': [[0, 0], [1, 0], [0, 1]]}]}]}");
         var folder = Path.Combine(Path.GetDirectoryName(document.PathName), "obj");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "old.png"), "");
+        using (var zip = ZipFile.Open(Path.Combine(Path.GetDirectoryName(document.PathName), "textures.zip"), ZipArchiveMode.Create))
+        {
+            zip.CreateEntry("old.png");
+        }
+
         var exporter = new ObjExporter(document, folder);
+        Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(document.PathName), "textures")));
         new CustomExporter(document, exporter).Export((View)document.GetElement(new ElementId(5)));
         Assert.Equal(new[] { "preview.obj", "preview.mtl", "glass.png" }, exporter.ExportTo());
 
@@ -62,6 +70,17 @@ public class RuleTests
         var glass = RevitViewUtils.GetMaterialColor(document, (Material)document.GetElement(new ElementId(21)));
         Assert.Equal((51, 102, 153), (glass.Red, glass.Green, glass.Blue));
         Assert.False(RevitViewUtils.GetMaterialColor(document, (Material)document.GetElement(new ElementId(20))).IsValid);
+
+        var host = Open(@"{'elements': [{'id': 5, 'class': 'View3D'}, {'id': 20, 'class': 'Material', 'color': [255, 0, 0]},
+            {'id': 40, 'class': 'RevitLinkInstance', 'category': 'OST_RvtLinks', 'link': 'link.rvt'}]}");
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(host.PathName), "link.rvt"), @"{'categoryMaterials': {'OST_GenericModel': 20}, 'elements': [
+            {'id': 20, 'class': 'Material', 'color': [0, 255, 0]}, {'id': 31, 'class': 'Element', 'category': 'OST_GenericModel', 'meshes': [
+                {'materialId': 20, 'points': [[0, 0, 0], [1, 0, 0], [0, 1, 0]], 'facets': [[0, 1, 2]]}, {'points': [[0, 0, 1], [1, 0, 1], [0, 1, 1]], 'facets': [[0, 1, 2]]}]}]}".Replace('\'', '"'));
+        folder = Path.Combine(Path.GetDirectoryName(host.PathName), "obj");
+        exporter = new ObjExporter(host, folder);
+        new CustomExporter(host, exporter).Export((View)host.GetElement(new ElementId(5)));
+        exporter.ExportTo();
+        Assert.Equal(new[] { "newmtl 0000FF00" }, File.ReadAllLines(Path.Combine(folder, "preview.mtl")).Where(l => l.StartsWith("newmtl")));
     }
 
     [Fact]
@@ -71,7 +90,7 @@ public class RuleTests
         Assert.Equal("Pressure", ParameterService.GetUnitTableName(SpecTypeId.PipingPressure));
         Assert.Equal("", ParameterService.GetUnitTableName(SpecTypeId.Boolean.YesNo));
         Assert.Equal("Pascal", new ParameterService().GetMetricUnitNameForUnitType("Pressure"));
-        Assert.Null(new ParameterService().GetMetricUnitNameForUnitType("SpecificEnergy"));
+        Assert.Equal("Joule per kilogram kelvin", new ParameterService().GetMetricUnitNameForUnitType("SpecificEnergy"));
 
         var document = new Application().OpenDocumentFile(Path.Combine(AddIn.Samples, "door.rfa"));
         var type = document.FamilyManager.Types.Single(t => t.Name == "1000 x 2100");
@@ -82,6 +101,10 @@ public class RuleTests
         Assert.Equal(true, values["Has Glass"]);
         Assert.Equal("Oak", values["Frame Material"]);
         Assert.Equal("D-1000", values["Model"]);
+        Assert.Equal(3.28084, ParameterService.GetFamilyParameterValue(ParameterStorageType.Double, type, document.FamilyManager.GetParameters()[0], true, document));
+
+        var unhosted = Open("{'family': {'category': 'OST_GenericModel'}, 'elements': []}");
+        Assert.Null(new ExtractParametersCommandHandler(true).Handle(new RevitDesignAutomationData(new Application(), unhosted, unhosted.PathName)).RevitFile.Host);
     }
 
     [Fact]

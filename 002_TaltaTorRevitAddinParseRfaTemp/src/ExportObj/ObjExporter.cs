@@ -127,9 +127,15 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
         List<string> _bitmaps = new List<string>();
 
         /// <summary>
-        /// Used to resolve material elements and appearance-asset elements by id.
+        /// Used to resolve material elements and appearance-asset elements by id: the exported
+        /// document, or the linked document while its elements are exported.
         /// </summary>
         Autodesk.Revit.DB.Document _exportedDocument = null;
+
+        /// <summary>
+        /// The documents outside the links being exported, so that OnLinkEnd can go back to them.
+        /// </summary>
+        Stack<Document> _documentStack = new Stack<Document>();
 
         /// <summary>
         /// Ids of the elements currently being exported, with the innermost on top. OnElementBegin
@@ -169,9 +175,9 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
             static int ConvertFeetToMillimetres(
               double d)
             {
-                // Adds 0.5 before the int cast so that the value rounds. For example, 1.5 ft gives
-                // 457.2 + 0.5 = 457.7, which is stored as 457.
-                return (int)(_feet_to_mm * d + 0.5);
+                // Adds 0.5 before taking the floor so that the value rounds, negative ones too. For
+                // example, 1.5 ft gives 457.2 + 0.5 = 457.7, which is stored as 457.
+                return (int)Math.Floor(_feet_to_mm * d + 0.5);
             }
 
             public PointInt(XYZ p)
@@ -472,8 +478,8 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
                     ZipFile.ExtractToDirectory(System.IO.Path.Combine(path, fileInfo.Name), fullZipToPath);
 
                     ProcessDir(fullZipToPath);
-                    // Removes the extraction folder once ProcessDir returns.
-                    Directory.Delete(fullZipToPath);
+                    // Removes the extraction folder once ProcessDir returns, with any file it left there.
+                    Directory.Delete(fullZipToPath, true);
                 }
             }
         }
@@ -930,8 +936,10 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
         public RenderNodeAction OnLinkBegin(LinkNode node)
         {
             // A link is handled like an instance, adding the link's placement transform on top of
-            // the current one.
+            // the current one. Its element and material ids belong to the linked document.
             _transformationStack.Push(_transformationStack.Peek().Multiply(node.GetTransform()));
+            _documentStack.Push(_exportedDocument);
+            _exportedDocument = node.GetDocument();
             return RenderNodeAction.Proceed;
         }
 
@@ -941,6 +949,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
         public void OnLinkEnd(LinkNode node)
         {
             _transformationStack.Pop();
+            _exportedDocument = _documentStack.Pop();
         }
 
         /// <summary>
@@ -1170,7 +1179,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
                 if (ElementId.InvalidElementId != lastElementId)
                 {
                     var last = _exportedDocument.GetElement(lastElementId);
-                    var lastCat = last.Category;
+                    var lastCat = last?.Category;
                     if (null != lastCat)
                     {
                         material = lastCat.Material;

@@ -46,7 +46,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                 DisplayUnitSystem = designAutomationData.RevitDoc.DisplayUnitSystem.ToString(),
                 ImportedCadNames = GetImportedCadFileNames(designAutomationData.RevitDoc),
                 FileContainsGeometry = true,
-                Host = designAutomationData.RevitDoc.OwnerFamily.get_Parameter(BuiltInParameter.FAMILY_HOSTING_BEHAVIOR).AsValueString()
+                Host = designAutomationData.RevitDoc.OwnerFamily.get_Parameter(BuiltInParameter.FAMILY_HOSTING_BEHAVIOR)?.AsValueString()
             };
 
             revitFileDto.WorkplaneBased = designAutomationData.RevitDoc.OwnerFamily.get_Parameter(BuiltInParameter.FAMILY_WORK_PLANE_BASED)?.AsInteger() == 1;
@@ -72,7 +72,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
             {
                 if (designAutomationData.RevitDoc.FamilyManager.CurrentType.Name == " ")
                 {
-                    Transaction transaction = new Transaction(designAutomationData.RevitDoc, "Name type");
+                    using Transaction transaction = new Transaction(designAutomationData.RevitDoc, "Name type");
                     transaction.Start();
                     designAutomationData.RevitDoc.FamilyManager.RenameCurrentType("Type");
                     transaction.Commit();

@@ -29,7 +29,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                     return familyType.AsInteger(parameter);
                 case ParameterStorageType.Double:
                     var value = familyType.AsDouble(parameter);
-                    return value == null ? null : UnitFormatUtils.Format(units, parameter.Definition.GetDataType(), value.Value, false);
+                    return value == null ? null : internalValue ? value.Value : UnitFormatUtils.Format(units, parameter.Definition.GetDataType(), value.Value, false);
                 case ParameterStorageType.String:
                     return familyType.AsString(parameter);
                 case ParameterStorageType.ElementId:
@@ -177,7 +177,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                 case "Time":
                     return "Seconds";
                 case "Illuminance":
-                    return "Lumen";
+                    return "Lux";
                 case "ElectricCurrent":
                     return "Amp";
                 case "ElectricPotential":
@@ -190,6 +190,8 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                     return "Square metre";
                 case "Energy":
                     return "Joule";
+                case "SpecificEnergy":
+                    return "Joule per kilogram kelvin";
                 case "Force":
                     return "Newton";
                 default:
