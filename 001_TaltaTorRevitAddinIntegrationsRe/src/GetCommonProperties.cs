@@ -29,12 +29,12 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
                 
                 if (symbol != null)
                 {
-                    fireRating = symbol.GetParameterValueAsString(BuiltInParameter.DOOR_FIRE_RATING) ?? symbol.GetParameterValueAsString(BuiltInParameter.DOOR_FIRE_RATING);
+                    fireRating = symbol.GetParameterValueAsString(BuiltInParameter.DOOR_FIRE_RATING) ?? familyInstance.GetParameterValueAsString(BuiltInParameter.DOOR_FIRE_RATING);
                 }
             }
             else if (element is Wall wall)
             {
-                fireRating = wall.GetTypeParameterValueAsString(BuiltInParameter.DOOR_FIRE_RATING);
+                fireRating = wall.GetTypeParameterValueAsString(BuiltInParameter.FIRE_RATING);
             }
 
             if (fireRating == null)

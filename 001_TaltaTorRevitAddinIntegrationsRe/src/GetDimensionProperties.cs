@@ -107,7 +107,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
             }
             else if (element is Railing railing)
             {
-                var topRailId = railing.Document.GetElement(railing.get_Parameter(BuiltInParameter.RAILING_SYSTEM_RAIL_TOP_COMPONENT_ID_PARAM).AsElementId());
+                var topRailId = railing.Document.GetElement(railing.get_Parameter(BuiltInParameter.RAILING_SYSTEM_RAIL_TOP_COMPONENT_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId);
 
                 height = topRailId?.get_Parameter(BuiltInParameter.RAIL_RAILS_RAIL_HEIGHT_OFFSET_PARAM)?.AsDouble();
             }

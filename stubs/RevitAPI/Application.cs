@@ -155,7 +155,10 @@ namespace Autodesk.Revit.DB
         {
             foreach (var id in idsToDelete)
             {
-                document.elements.Remove(id.Value);
+                if (!document.elements.Remove(id.Value))
+                {
+                    throw new ArgumentException("Element " + id + " is not in the document.");
+                }
             }
         }
     }

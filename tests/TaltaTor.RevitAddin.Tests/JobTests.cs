@@ -29,6 +29,10 @@ public class JobTests
         Assert.Equal("English_USA", addIn.Desktop.Headers["x-revit-language"]);
         Assert.Equal(JsonValueKind.Null, addIn.FirstDocumentState.GetProperty("active_document").ValueKind);
         Assert.Equal(Result.Succeeded, new Startup().OnShutdown(null));
+
+        var broken = addIn.Desktop.Send(RequestMessageTypeIds.ExportProject, "not json");
+        Assert.Equal(new[] { (int)CommandProgress.Received, (int)CommandProgress.Failed }, addIn.Progress(broken, 2));
+        addIn.Progress(addIn.Desktop.Send(RequestMessageTypeIds.StartProcessRfaFiles, "{}"), 1);
     }
 
     [Fact]
@@ -78,15 +82,20 @@ public class JobTests
         addIn.Idle();
         Assert.Equal(new[] { (int)CommandProgress.ProcessingEvent, (int)CommandProgress.Succeeded }, addIn.Progress(whole, 2));
 
-        var listed = addIn.Desktop.Send(RequestMessageTypeIds.LoadFamily, JsonSerializer.Serialize(new { file_path = Path.Combine(folder, "door.rfa"), types = new[] { "Catalog 800 x 2000", "1000 x 2100" } }));
-        addIn.Progress(listed, 2);
-        addIn.Idle();
-        Assert.Equal(new[] { (int)CommandProgress.ProcessingEvent, (int)CommandProgress.Succeeded }, addIn.Progress(listed, 2));
+        // The second time, the types are in the document already; the project's own door has a "900 x 2100" too.
+        var listedTypes = JsonSerializer.Serialize(new { file_path = Path.Combine(folder, "door.rfa"), types = new[] { "Catalog 800 x 2000", "900 x 2100" } });
+        for (var time = 0; time < 2; time++)
+        {
+            var listed = addIn.Desktop.Send(RequestMessageTypeIds.LoadFamily, listedTypes);
+            addIn.Progress(listed, 2);
+            addIn.Idle();
+            Assert.Equal(new[] { (int)CommandProgress.ProcessingEvent, (int)CommandProgress.Succeeded }, addIn.Progress(listed, 2));
+        }
 
         var symbols = new FilteredElementCollector(document.Document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().ToList();
         Assert.Equal(new[] { "1600" }, symbols.Where(s => s.FamilyName == "table").Select(s => s.Name));
-        Assert.Equal(new[] { "Catalog 800 x 2000", "1000 x 2100" }, symbols.Where(s => s.FamilyName == "door").Select(s => s.Name));
-        Assert.Equal(new[] { "1600", "1000 x 2100" }, document.PlacementRequests.Select(s => s.Name));
+        Assert.Equal(new[] { "Catalog 800 x 2000", "900 x 2100" }, symbols.Where(s => s.FamilyName == "door").Select(s => s.Name));
+        Assert.Equal(new[] { "table 1600", "door 900 x 2100", "door 900 x 2100" }, document.PlacementRequests.Select(s => s.FamilyName + " " + s.Name));
         addIn.CloseAll();
     }
 

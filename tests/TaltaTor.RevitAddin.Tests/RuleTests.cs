@@ -137,7 +137,8 @@ public class RuleTests
             {'id': 6, 'class': 'FamilyInstance', 'category': 'OST_Windows', 'typeId': 7, 'parameters': {'WINDOW_WIDTH': 2}},
             {'id': 7, 'class': 'FamilySymbol', 'parameters': {'FAMILY_WIDTH_PARAM': 1, 'DOOR_FIRE_RATING': 'EI30'}},
             {'id': 8, 'class': 'FamilyInstance', 'category': 'OST_StructuralFraming', 'typeId': 7, 'hostId': 1, 'parameters': {'STRUCTURAL_FRAME_CUT_LENGTH': 10}},
-            {'id': 9, 'class': 'Stairs', 'parameters': {'STAIRS_ATTR_ACTUAL_RISE_HEIGHT': 0.5}}]}");
+            {'id': 9, 'class': 'Stairs', 'parameters': {'STAIRS_ATTR_ACTUAL_RISE_HEIGHT': 0.5}},
+            {'id': 10, 'class': 'Railing'}, {'id': 11, 'class': 'Wall', 'parameters': {'WALL_IS_AUTOJOINED': true}}]}");
         Element Get(int id) => document.GetElement(new ElementId(id));
         double? Feet(CalculatedProperty property) => property == null ? null : Math.Round((double)property.Value / 304.8, 3);
 
@@ -148,6 +149,8 @@ public class RuleTests
         Assert.Equal(3, Feet(GetDimensionProperties.GetHeightOrDefault(Get(3))));
         Assert.Equal(2, Feet(GetDimensionProperties.GetHeightOrDefault(Get(4))));
         Assert.Equal(0.5, Feet(GetDimensionProperties.GetHeightOrDefault(Get(9))));
+        Assert.Null(GetDimensionProperties.GetHeightOrDefault(Get(10)));
+        Assert.Null(GetDimensionProperties.GetHeightOrDefault(Get(11)));
         Assert.Equal(2, Feet(GetDimensionProperties.GetWidthOrDefault(Get(6))));
         Assert.Equal(1, Feet(GetDimensionProperties.GetWidthOrDefault(Get(8))));
         Assert.Equal(10, Feet(GetDimensionProperties.GetLengthOrDefault(Get(8))));
@@ -198,15 +201,16 @@ public class RuleTests
     [Fact]
     public void WarningsAreSwallowedWithTheirElementsAndTaskDialogsAnsweredOk()
     {
-        var document = Open("{'elements': [{'id': 1}, {'id': 2}, {'id': 3}]}");
+        var document = Open("{'elements': [{'id': 1}, {'id': 2}, {'id': 3}, {'id': 4}]}");
         var accessor = new FailuresAccessor(document, new[]
         {
             new FailureMessageAccessor(new[] { new ElementId(1), new ElementId(2) }),
             new FailureMessageAccessor(new[] { new ElementId(2) }),
+            new FailureMessageAccessor(new[] { new ElementId(3) }),
         });
         WarningSwallower.Swallow(null, new FailuresProcessingEventArgs(accessor));
         Assert.Empty(accessor.GetFailureMessages());
-        Assert.Equal(new long[] { 3 }, new FilteredElementCollector(document).Select(e => e.Id.Value));
+        Assert.Equal(new long[] { 4 }, new FilteredElementCollector(document).Select(e => e.Id.Value));
 
         var taskDialog = new TaskDialogShowingEventArgs("TaskDialog_Unresolved_References");
         var otherDialog = new DialogBoxShowingEventArgs("Dialog_Other");

@@ -19,6 +19,7 @@ public class GeometryUtils
 
         // Get the element's geometry
         GeometryElement geomElem = wall.get_Geometry(options);
+        if (geomElem == null) return 0;
 
         // Initialize variables to track the highest top and lowest base
         double? lowestBase = null;

@@ -157,7 +157,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
             }
             else
             {
-                name = element.Category.Name + ":" + name;
+                name = element.Category?.Name + ":" + name;
             }
             return name;
         }

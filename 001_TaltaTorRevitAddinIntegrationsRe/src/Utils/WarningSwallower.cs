@@ -29,19 +29,21 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
             {
                 try
                 {
+                    List<ElementId> newElementIds = new List<ElementId>();
                     foreach (ElementId elementId in failureMessageAccessor.GetAdditionalElementIds())
                     {
                         if (!elementIdsToDelete.Contains(elementId))
                         {
                             elementIdsToDelete.Add(elementId);
+                            newElementIds.Add(elementId);
                         }
                     }
 
                     failuresAccessor.DeleteWarning(failureMessageAccessor);
 
-                    if (elementIdsToDelete.Count > 0)
+                    if (newElementIds.Count > 0)
                     {
-                        failuresAccessor.DeleteElements(elementIdsToDelete);
+                        failuresAccessor.DeleteElements(newElementIds);
                     }
                 }
                 catch

@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using TaltaTor.RevitAddin.Integrations.Revit.ApplicationInsights;
 using TaltaTor.RevitAddin.Integrations.Revit.Utils;
 using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests;
 using TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Responses;
@@ -68,11 +69,20 @@ public static class WebSocketServer
 						}
 
 						var messageString = Encoding.UTF8.GetString(messageStream.ToArray());
-						WebSocketRequest request = JsonSerializer.Deserialize<WebSocketRequest>(messageString);
+						WebSocketRequest request = null;
+						try
+						{
+							request = JsonSerializer.Deserialize<WebSocketRequest>(messageString);
 
-						await SendMessage(request.Id, ResponseMessageTypeIds.CommandProgress, new CommandProgressPayload(CommandProgress.Received));
+							await SendMessage(request.Id, ResponseMessageTypeIds.CommandProgress, new CommandProgressPayload(CommandProgress.Received));
 
-						await WebSocketRequestHandler.Handle(request);
+							await WebSocketRequestHandler.Handle(request);
+						}
+						catch (Exception e)
+						{
+							TelemetryService.TrackException(e, request?.Id ?? Guid.Empty);
+							await SendMessage(request?.Id ?? Guid.Empty, ResponseMessageTypeIds.CommandProgress, new CommandProgressPayload(CommandProgress.Failed));
+						}
 					}
 				}
 			}

@@ -17,7 +17,12 @@ public class ExportProjectEventHandler : IExternalEventHandler
 
     public void Execute(UIApplication uiapp)
     {
-        if (!queue.TryDequeue(out var command))
+        ExportProjectCommand command;
+        bool dequeued;
+        lock (queue)
+            dequeued = queue.TryDequeue(out command);
+
+        if (!dequeued)
         {
             TelemetryService.TrackException(new ProcessExternalEventException(ProcessExternalEventError.CommandQueueEmpty), Guid.NewGuid());
             return;

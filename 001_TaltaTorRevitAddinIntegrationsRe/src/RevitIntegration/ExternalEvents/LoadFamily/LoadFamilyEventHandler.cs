@@ -28,7 +28,9 @@ public class LoadFamilyEventHandler : IExternalEventHandler
         try
         {
             // dequeue command
-            var result = queue.TryDequeue(out command);
+            bool result;
+            lock (queue)
+                result = queue.TryDequeue(out command);
 
             if (!result)
                 throw new ProcessExternalEventException(ProcessExternalEventError.CommandQueueEmpty);

@@ -83,7 +83,7 @@ internal static class LoadFamilyService
                 }
 
                 // family symbol already in the document
-                var symbol = GetFamilySymbolByName(type, doc) ?? throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily, new Exception("GetFamilySymbolByName returned null for type: " + type));
+                var symbol = GetFamilySymbolByName(type, Path.GetFileNameWithoutExtension(command.FilePath), doc) ?? throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily, new Exception("GetFamilySymbolByName returned null for type: " + type));
 
                 familySymbols.Add(symbol);
             }
@@ -114,11 +114,11 @@ internal static class LoadFamilyService
         return family;
     }
 
-    private static Autodesk.Revit.DB.FamilySymbol GetFamilySymbolByName(string FamilySymbolName, Document doc)
+    private static Autodesk.Revit.DB.FamilySymbol GetFamilySymbolByName(string FamilySymbolName, string FamilyName, Document doc)
     {
         var collector = new FilteredElementCollector(doc);
         collector.OfClass(typeof(Autodesk.Revit.DB.FamilySymbol));
-        var familySymbol = collector.FirstOrDefault(e => e.Name.Equals(FamilySymbolName)) as Autodesk.Revit.DB.FamilySymbol;
+        var familySymbol = collector.FirstOrDefault(e => e.Name.Equals(FamilySymbolName) && ((Autodesk.Revit.DB.FamilySymbol)e).FamilyName.Equals(FamilyName)) as Autodesk.Revit.DB.FamilySymbol;
         return familySymbol;
     }
 }

@@ -160,7 +160,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
         }
     }
 
-    private static string ExpectedTypeCatalogPath(string rfaPath) => rfaPath.Replace(".rfa", ".txt");
+    private static string ExpectedTypeCatalogPath(string rfaPath) => Path.ChangeExtension(rfaPath, ".txt");
 
     private string ExportView(Document document, Guid fileId, string outputDirectory)
     {

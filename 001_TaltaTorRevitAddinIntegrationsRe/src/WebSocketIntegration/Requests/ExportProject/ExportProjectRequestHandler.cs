@@ -10,12 +10,18 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests.E
     {
         public static async Task Handle(ExportProjectCommand exportProjectCommand)
         {
-            ExternalEventRequest requestStatus = Startup.ExportProjectEvent.Raise();
+            ExternalEventRequest requestStatus;
+            // The handler dequeues under the same lock, so it finds the command even when it runs at once.
+            lock (ExportProjectEventHandler.queue)
+            {
+                requestStatus = Startup.ExportProjectEvent.Raise();
+                if (requestStatus == ExternalEventRequest.Accepted)
+                    ExportProjectEventHandler.queue.Enqueue(exportProjectCommand);
+            }
+
             switch (requestStatus)
             {
                 case ExternalEventRequest.Accepted:
-                    ExportProjectEventHandler.queue.Enqueue(exportProjectCommand);
-
                     await WebSocketServer.SendMessage(exportProjectCommand.Id,
                         ResponseMessageTypeIds.ExportProject,
                         new ExportProjectPayload(exportProjectCommand.ProjectId,

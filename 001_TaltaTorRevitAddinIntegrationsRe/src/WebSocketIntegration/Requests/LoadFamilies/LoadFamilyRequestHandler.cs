@@ -12,12 +12,18 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.WebSocketIntegration.Requests.L
     {
         public static async Task Handle(LoadFamilyCommand loadFamilyCommand)
         {
-            ExternalEventRequest requestStatus = Startup.PlaceRevitFamilyEvent.Raise();
+            ExternalEventRequest requestStatus;
+            // The handler dequeues under the same lock, so it finds the command even when it runs at once.
+            lock (LoadFamilyEventHandler.queue)
+            {
+                requestStatus = Startup.PlaceRevitFamilyEvent.Raise();
+                if (requestStatus == ExternalEventRequest.Accepted)
+                    LoadFamilyEventHandler.queue.Enqueue(loadFamilyCommand);
+            }
+
             switch (requestStatus)
             {
                 case ExternalEventRequest.Accepted:
-                    LoadFamilyEventHandler.queue.Enqueue(loadFamilyCommand);
-
                     await WebSocketServer.SendMessage(loadFamilyCommand.Id,
                         ResponseMessageTypeIds.CommandProgress,
                         new CommandProgressPayload(CommandProgress.RaisedEvent));
