@@ -107,9 +107,9 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
             }
             else if (element is Railing railing)
             {
-                var topRailId = railing.Document.GetElement(railing.get_Parameter(BuiltInParameter.RAILING_SYSTEM_RAIL_TOP_COMPONENT_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId);
+                var topRail = railing.Document.GetElement(railing.get_Parameter(BuiltInParameter.RAILING_SYSTEM_RAIL_TOP_COMPONENT_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId);
 
-                height = topRailId?.get_Parameter(BuiltInParameter.RAIL_RAILS_RAIL_HEIGHT_OFFSET_PARAM)?.AsDouble();
+                height = topRail?.get_Parameter(BuiltInParameter.RAIL_RAILS_RAIL_HEIGHT_OFFSET_PARAM)?.AsDouble();
             }
             else if (element is RoofBase roof)
             {

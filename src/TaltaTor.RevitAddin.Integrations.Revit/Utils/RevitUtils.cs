@@ -224,7 +224,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
 
             if (compoundStructure == null) return null;
 
-            var compoundLayolut = new CompoundLayerStructure
+            var compoundLayout = new CompoundLayerStructure
             {
                 LayerCount = compoundStructure.LayerCount,
                 StructuralMaterialIndex = compoundStructure.StructuralMaterialIndex,
@@ -249,10 +249,10 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
                     layer.Material = material.Name;
                 }
 
-                compoundLayolut.Layers.Add(layer);
+                compoundLayout.Layers.Add(layer);
             }
 
-            return compoundLayolut;
+            return compoundLayout;
         }
 
         public static List<string> GetMaterialNames(Element element)

@@ -22,15 +22,15 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
             }
 
             IntPtr foregroundWindow = NativeMethods.GetForegroundWindow();
-            uint foregroundProcessId = NativeMethods.GetWindowThreadProcessId(
+            uint foregroundThreadId = NativeMethods.GetWindowThreadProcessId(
                 foregroundWindow, IntPtr.Zero);
             uint currentThreadId = NativeMethods.GetCurrentThreadId();
 
-            if (foregroundProcessId != currentThreadId)
+            if (foregroundThreadId != currentThreadId)
             {
-                NativeMethods.AttachThreadInput(currentThreadId, foregroundProcessId, true);
+                NativeMethods.AttachThreadInput(currentThreadId, foregroundThreadId, true);
                 NativeMethods.SetForegroundWindow(mainWindowHandle);
-                NativeMethods.AttachThreadInput(currentThreadId, foregroundProcessId, false);
+                NativeMethods.AttachThreadInput(currentThreadId, foregroundThreadId, false);
             }
             else
             {

@@ -621,7 +621,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
                         // A negative bitmap index marks an untextured material.
                         if (0 <= i3)
                         {
-                            bitmap = GeteBitmap(i3);
+                            bitmap = GetBitmap(i3);
                         }
                         SetColorTransparency(s, i2, bitmap);
                     }
@@ -1156,9 +1156,9 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
         /// <summary>
         /// Returns the name StoreBitmap recorded at this index, as referenced by a marker record.
         /// </summary>
-        string GeteBitmap(int idx)
+        string GetBitmap(int idx)
         {
-            return (string)_bitmaps[idx];
+            return _bitmaps[idx];
         }
 
         Material GetMaterial()

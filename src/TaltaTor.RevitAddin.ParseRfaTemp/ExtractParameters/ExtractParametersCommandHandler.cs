@@ -97,14 +97,14 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                 List<RevitParameterDto> dtos = new List<RevitParameterDto>();
                 foreach (FamilyParameter parameter in familyParameters)
                 {
-                    var filedefGroup = parameter.Definition.GetGroupTypeId();
+                    var groupTypeId = parameter.Definition.GetGroupTypeId();
 
                     var paramDto = new RevitParameterDto
                     {
                         Name = parameter.Definition.Name,
                         UniqueIdentifier = parameter.IsShared ? parameter.GUID : Guid.Empty,
 
-                        BuiltInParameterGroupName = LabelUtils.GetLabelForGroup(filedefGroup),
+                        BuiltInParameterGroupName = LabelUtils.GetLabelForGroup(groupTypeId),
                         ParameterStorageType = (ParameterStorageType)Enum.Parse(typeof(ParameterStorageType), parameter.StorageType.ToString()),
                         IsDeterminedByFormula = parameter.IsDeterminedByFormula,
                         CanAssignFormula = parameter.CanAssignFormula,
@@ -149,11 +149,11 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
             {
                 ParameterStorageType storageType = (ParameterStorageType)Enum.Parse(typeof(ParameterStorageType), parameter.StorageType.ToString());
 
-                var filedefGroup = parameter.Definition.GetGroupTypeId();
+                var groupTypeId = parameter.Definition.GetGroupTypeId();
                 var dto = new RevitParameterDto
                 {
                     Name = parameter.Definition.Name,
-                    BuiltInParameterGroupName = LabelUtils.GetLabelForGroup(filedefGroup),
+                    BuiltInParameterGroupName = LabelUtils.GetLabelForGroup(groupTypeId),
                     ParameterStorageType = storageType,
                     UniqueIdentifier = parameter.IsShared ? parameter.GUID : Guid.Empty,
                     Value = GetParameterValue(parameter, storageType)

@@ -35,11 +35,11 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
             {
                 ParameterStorageType storageType = (ParameterStorageType)Enum.Parse(typeof(ParameterStorageType), parameter.StorageType.ToString());
 
-                var filedefGroup = parameter.Definition.GetGroupTypeId();
+                var groupTypeId = parameter.Definition.GetGroupTypeId();
                 var revitParameterDto = new RevitParameterDto
                 {
                     Name = parameter.Definition.Name,
-                    BuiltInParameterGroupName = LabelUtils.GetLabelForGroup(filedefGroup),
+                    BuiltInParameterGroupName = LabelUtils.GetLabelForGroup(groupTypeId),
                     ParameterStorageType = storageType,
                     UniqueIdentifier = parameter.IsShared ? parameter.GUID : Guid.Empty,
                     Value = ParameterService.GetParameterValue(storageType, parameter, document)

@@ -29,8 +29,8 @@ internal static class LoadFamilyService
 
             if (loadResult)
             {
-                var commintResult = transaction.Commit();
-                if (TransactionStatus.Committed == commintResult)
+                var commitResult = transaction.Commit();
+                if (TransactionStatus.Committed == commitResult)
                     loadedFamily = family;
             }
             else
@@ -90,8 +90,8 @@ internal static class LoadFamilyService
 
             if (loaded)
             {
-                var commintResult = transaction.Commit();
-                if (commintResult != TransactionStatus.Committed)
+                var commitResult = transaction.Commit();
+                if (commitResult != TransactionStatus.Committed)
                     throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily);
             }
             
@@ -105,20 +105,20 @@ internal static class LoadFamilyService
     }
 
 
-    private static Autodesk.Revit.DB.Family GetFamilyByName(string FamilyName, Document doc)
+    private static Autodesk.Revit.DB.Family GetFamilyByName(string familyName, Document doc)
     {
         var collector = new FilteredElementCollector(doc);
         collector.OfClass(typeof(Autodesk.Revit.DB.Family));
 
-        var family = collector.FirstOrDefault(e => e.Name.Equals(FamilyName)) as Autodesk.Revit.DB.Family;
+        var family = collector.FirstOrDefault(e => e.Name.Equals(familyName)) as Autodesk.Revit.DB.Family;
         return family;
     }
 
-    private static Autodesk.Revit.DB.FamilySymbol GetFamilySymbolByName(string FamilySymbolName, string FamilyName, Document doc)
+    private static Autodesk.Revit.DB.FamilySymbol GetFamilySymbolByName(string familySymbolName, string familyName, Document doc)
     {
         var collector = new FilteredElementCollector(doc);
         collector.OfClass(typeof(Autodesk.Revit.DB.FamilySymbol));
-        var familySymbol = collector.FirstOrDefault(e => e.Name.Equals(FamilySymbolName) && ((Autodesk.Revit.DB.FamilySymbol)e).FamilyName.Equals(FamilyName)) as Autodesk.Revit.DB.FamilySymbol;
+        var familySymbol = collector.FirstOrDefault(e => e.Name.Equals(familySymbolName) && ((Autodesk.Revit.DB.FamilySymbol)e).FamilyName.Equals(familyName)) as Autodesk.Revit.DB.FamilySymbol;
         return familySymbol;
     }
 }

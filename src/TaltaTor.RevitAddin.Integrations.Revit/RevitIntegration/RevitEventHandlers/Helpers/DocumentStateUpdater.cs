@@ -15,8 +15,8 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.RevitIntegration.RevitEventHand
     {
         public static void UpdateDocumentState(Autodesk.Revit.UI.UIApplication uiApplication)
         {
-            var documentName = uiApplication.ActiveUIDocument?.Document?.PathName;
-            var documentFileName = documentName != null ? Path.GetFileName(documentName) : null;
+            var documentPath = uiApplication.ActiveUIDocument?.Document?.PathName;
+            var documentFileName = documentPath != null ? Path.GetFileName(documentPath) : null;
             IEnumerable<DocumentStateView> viewList = Enumerable.Empty<DocumentStateView>();
             if (documentFileName != null)
             {
