@@ -28,7 +28,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
         {
             FilteredElementCollector levelsCollector = new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Level));
 
-            List<LevelData> levelData = levelsCollector.OfType<Autodesk.Revit.DB.Level>().Select(revitLevel =>
+            return levelsCollector.OfType<Autodesk.Revit.DB.Level>().Select(revitLevel =>
             {
                 try
                 {
@@ -47,8 +47,6 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
 
 
             }).ToList();
-
-            return levelData;
         }
 
         private static IList<Element> GetElementsWithGeometry(FilteredElementCollector collector)

@@ -29,9 +29,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
                 WriteIndented = true,
             };
 
-            var json = JsonSerializer.Serialize(outData, jsonSerializerOptions);
-
-            return json;
+            return JsonSerializer.Serialize(outData, jsonSerializerOptions);
         }
     }
 }

@@ -111,7 +111,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
 
                 height = topRail?.get_Parameter(BuiltInParameter.RAIL_RAILS_RAIL_HEIGHT_OFFSET_PARAM)?.AsDouble();
             }
-            else if (element is RoofBase roof)
+            else if (element is RoofBase)
             {
                 height = GeometryUtils.GetBoundingBoxHeight(element);
             }

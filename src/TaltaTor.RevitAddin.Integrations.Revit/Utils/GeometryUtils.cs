@@ -28,9 +28,8 @@ public class GeometryUtils
         // Loop through the geometry objects
         foreach (GeometryObject geomObj in geomElem)
         {
-            if (geomObj is Solid)
+            if (geomObj is Solid wallSolid)
             {
-                Solid wallSolid = geomObj as Solid;
                 if (wallSolid.Volume > 0)
                 {
                     foreach (Edge edge in wallSolid.Edges)
@@ -56,8 +55,7 @@ public class GeometryUtils
         }
 
         // Calculate the height
-        double height = highestTop.Value - lowestBase.Value;
-        return height;
+        return highestTop.Value - lowestBase.Value;
     }
 
     public static double GetElementVolume(Element element)

@@ -50,8 +50,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
         public static IEnumerable<View3D> GetAll3dViews(Document doc)
         {
             var elements = new FilteredElementCollector(doc).OfClass(typeof(View3D));
-            var views = elements.Cast<View3D>().Where(x => !x.IsTemplate).ToList();
-            return views;
+            return elements.Cast<View3D>().Where(x => !x.IsTemplate).ToList();
         }
 
         public static string GetElementLevelUniqueId(Element element)
@@ -61,8 +60,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
             var levelId = element.LevelId;
             if (levelId != null && ElementIdHelpers.GetValue(levelId) != -1)
             {
-                var levelUniqueId = doc.GetElement(levelId).UniqueId;
-                return levelUniqueId;
+                return doc.GetElement(levelId).UniqueId;
             }
 
             var elementCategory = CategoryHelpers.GetBuiltInCategory(element.Category);
@@ -91,10 +89,8 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
         public static void CopyRooms(Element element, ElementData elementData)
         {
             var rooms = new List<string>();
-            if (element is FamilyInstance)
+            if (element is FamilyInstance elementAsFamilyInstance)
             {
-                var elementAsFamilyInstance = element as FamilyInstance;
-
                 var room = elementAsFamilyInstance.Room;
                 if (room != null)
                 {
@@ -150,9 +146,8 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
         {
             var name = element.Name;
 
-            if (element is FamilyInstance)
+            if (element is FamilyInstance instance)
             {
-                var instance = element as FamilyInstance;
                 name = instance.Symbol.FamilyName + ":" + name;
             }
             else
@@ -267,16 +262,14 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
                     materialVolumeTuples.Add((materialId, material.Name, materialVolume));
                 }
             }
-            var materialNames = materialVolumeTuples.OrderByDescending(value => value.Volume).Select(value => value.Name).ToList();
-            return materialNames;
+            return materialVolumeTuples.OrderByDescending(value => value.Volume).Select(value => value.Name).ToList();
         }
 
         public static Element GetHostOrDefault(Element element)
         {
             if (element is FamilyInstance elementAsFamilyInstance)
             {
-                var host = elementAsFamilyInstance.Host;
-                return host;
+                return elementAsFamilyInstance.Host;
             }
             return null;
         }

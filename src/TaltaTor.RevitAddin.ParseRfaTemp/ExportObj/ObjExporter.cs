@@ -680,11 +680,10 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
 
                 foreach (string path in paths)
                 {
-                    String orgPath = path;
                     // Forward slashes become backslashes and doubled backslashes are collapsed
                     // once, so relative and absolute forms can be compared against the same folder
                     // prefix.
-                    String p = orgPath.Replace("/", "\\")
+                    String p = path.Replace("/", "\\")
                                     .Replace("\\\\", "\\");
                     var programPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86) + "\\Autodesk Shared\\Materials\\Textures\\";
                     string fileName;

@@ -136,7 +136,6 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
             {
                 // Failures are only written to the console, and the view is still returned.
                 Console.WriteLine(ex.Message);
-                _ = ex.StackTrace;
             }
             return view;
         }
@@ -148,8 +147,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
         /// <returns>Revit color of that given material</returns>
         public static Color GetMaterialColor(Document doc, Material material)
         {
-            Color meshColor;
-            meshColor = Color.InvalidColorValue;
+            Color meshColor = Color.InvalidColorValue;
             AppearanceAssetElement appearanceAssetElem = material.Document.GetElement(material.AppearanceAssetId) as AppearanceAssetElement;
 
             // Returns InvalidColorValue whenever the appearance asset, the rendering asset or the
@@ -174,9 +172,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
                 return meshColor;
             }
 
-            meshColor = genericDiffuse.GetValueAsColor();
-
-            return meshColor;
+            return genericDiffuse.GetValueAsColor();
         }
     }
 

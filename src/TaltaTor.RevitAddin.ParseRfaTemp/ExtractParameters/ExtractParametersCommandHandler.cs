@@ -162,29 +162,23 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                 dtos.Add(dto);
             }
 
-            var result = dtos.GroupBy(x => x.BuiltInParameterGroupName).Select(x =>
+            return dtos.GroupBy(x => x.BuiltInParameterGroupName).Select(x =>
             {
                 return new RevitParameterGroupDto { Name = x.Key, Parameters = x.ToList() };
             }).ToList();
-
-            return result;
         }
 
         private object GetParameterValue(Parameter parameter, ParameterStorageType storageType)
         {
-            var val = parameter.AsValueString();
-
-            return val;
+            return parameter.AsValueString();
         }
 
         internal List<string> GetImportedCadFileNames(Document document)
         {
-            var cadImports = new FilteredElementCollector(document).WhereElementIsElementType()
+            return new FilteredElementCollector(document).WhereElementIsElementType()
                 .OfType<CADLinkType>()
                 .Select(x => x.Name)
                 .ToList();
-
-            return cadImports;
         }
     }
 

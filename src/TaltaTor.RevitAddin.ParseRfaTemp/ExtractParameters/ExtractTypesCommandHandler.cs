@@ -48,12 +48,10 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                 revitParameters.Add(revitParameterDto);
             }
 
-            var result = revitParameters.GroupBy(x => x.BuiltInParameterGroupName).Select(x =>
+            return revitParameters.GroupBy(x => x.BuiltInParameterGroupName).Select(x =>
             {
                 return new RevitParameterGroupDto { Name = x.Key, Parameters = x.ToList() };
             }).ToList();
-
-            return result;
         }
     }
 }

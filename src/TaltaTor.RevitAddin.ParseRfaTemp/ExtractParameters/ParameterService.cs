@@ -51,10 +51,9 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
                 case ParameterStorageType.Integer:
                     return parameter.AsInteger();
                 case ParameterStorageType.Double:
-                    var number = parameter.AsDouble();
-                    return UnitFormatUtils.Format(units, parameter.Definition.GetDataType(), number, false);
+                    return UnitFormatUtils.Format(units, parameter.Definition.GetDataType(), parameter.AsDouble(), false);
                 case ParameterStorageType.String:
-                    return (parameter.AsString());
+                    return parameter.AsString();
                 case ParameterStorageType.ElementId:
                     var id = parameter.AsElementId();
                     return document.GetElement(id)?.Name;

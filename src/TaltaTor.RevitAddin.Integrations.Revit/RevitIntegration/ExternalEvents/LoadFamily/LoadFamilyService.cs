@@ -110,15 +110,13 @@ internal static class LoadFamilyService
         var collector = new FilteredElementCollector(doc);
         collector.OfClass(typeof(Autodesk.Revit.DB.Family));
 
-        var family = collector.FirstOrDefault(e => e.Name.Equals(familyName)) as Autodesk.Revit.DB.Family;
-        return family;
+        return collector.FirstOrDefault(e => e.Name.Equals(familyName)) as Autodesk.Revit.DB.Family;
     }
 
     private static Autodesk.Revit.DB.FamilySymbol GetFamilySymbolByName(string familySymbolName, string familyName, Document doc)
     {
         var collector = new FilteredElementCollector(doc);
         collector.OfClass(typeof(Autodesk.Revit.DB.FamilySymbol));
-        var familySymbol = collector.FirstOrDefault(e => e.Name.Equals(familySymbolName) && ((Autodesk.Revit.DB.FamilySymbol)e).FamilyName.Equals(familyName)) as Autodesk.Revit.DB.FamilySymbol;
-        return familySymbol;
+        return collector.FirstOrDefault(e => e.Name.Equals(familySymbolName) && ((Autodesk.Revit.DB.FamilySymbol)e).FamilyName.Equals(familyName)) as Autodesk.Revit.DB.FamilySymbol;
     }
 }

@@ -180,16 +180,12 @@ public class ProcessRfaEventHandler : IExternalEventHandler
             return null;
         }
         
-        var viewId = printableView.Id;
-        
-        ieo.SetViewsAndSheets(new List<ElementId>{ viewId });
+        ieo.SetViewsAndSheets(new List<ElementId>{ printableView.Id });
 
         document.ExportImage(ieo);
         
-        var previewPath =
-            Directory.GetFiles(outputDirectory)
-                .Where(f => f.Contains(fileId.ToString()) && f.EndsWith(".png")).Single();
-        return previewPath;
+        return Directory.GetFiles(outputDirectory)
+            .Where(f => f.Contains(fileId.ToString()) && f.EndsWith(".png")).Single();
     }
 
     private string Export3dPreview(Document document, string outputDirectory, Guid fileId)
