@@ -26,9 +26,9 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
 
         public static List<LevelData> GetAllLevels(Document doc)
         {
-            FilteredElementCollector levelsCollector = new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Level));
+            FilteredElementCollector levelsCollector = new FilteredElementCollector(doc).OfClass(typeof(Level));
 
-            return levelsCollector.OfType<Autodesk.Revit.DB.Level>().Select(revitLevel =>
+            return levelsCollector.OfType<Level>().Select(revitLevel =>
             {
                 try
                 {
@@ -60,7 +60,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
                     {
                         continue;
                     }
-                    GeometryElement geom = element.get_Geometry(new Autodesk.Revit.DB.Options());
+                    GeometryElement geom = element.get_Geometry(new Options());
                     if (geom != null && geom.Any())
                     {
                         elements.Add(element);

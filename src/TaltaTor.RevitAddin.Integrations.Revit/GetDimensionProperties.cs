@@ -101,7 +101,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit
 
                 height = unconnected? GeometryUtils.GetElementGeometryHeight(element) : wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble();
             }
-            else if (element is Autodesk.Revit.DB.Architecture.Stairs stairs)
+            else if (element is Stairs stairs)
             {
                 height = stairs.get_Parameter(BuiltInParameter.STAIRS_ATTR_ACTUAL_RISE_HEIGHT)?.AsDouble();
             }

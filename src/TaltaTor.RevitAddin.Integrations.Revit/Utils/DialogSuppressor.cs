@@ -11,11 +11,11 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.Utils
         }
 
         public static void UIApplication_DialogBoxShowing(object sender,
-            Autodesk.Revit.UI.Events.DialogBoxShowingEventArgs e)
+            DialogBoxShowingEventArgs e)
         {
             if (e is TaskDialogShowingEventArgs args)
             {
-                args.OverrideResult((int)Autodesk.Revit.UI.TaskDialogResult.Ok);
+                args.OverrideResult((int)TaskDialogResult.Ok);
             }
         }
 

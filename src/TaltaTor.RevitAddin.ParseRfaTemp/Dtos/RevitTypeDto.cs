@@ -10,6 +10,6 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.Dtos
         public string Name { get; set; }
         public int Id { get; set; }
 
-        public List<RevitParameterGroupDto> Groups { get; set; } = new System.Collections.Generic.List<RevitParameterGroupDto>();
+        public List<RevitParameterGroupDto> Groups { get; set; } = new List<RevitParameterGroupDto>();
     }
 }

@@ -130,7 +130,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
         /// Used to resolve material elements and appearance-asset elements by id: the exported
         /// document, or the linked document while its elements are exported.
         /// </summary>
-        Autodesk.Revit.DB.Document _exportedDocument = null;
+        Document _exportedDocument = null;
 
         /// <summary>
         /// The documents outside the links being exported, so that OnLinkEnd can go back to them.
@@ -500,14 +500,14 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
                 string outputFileName = _workingDirectory + fileInfo.Name.Replace(' ', '_');
                 // The first file with a given name wins; a later file with the same name is
                 // neither copied nor deleted from its source.
-                if (!System.IO.File.Exists(outputFileName))
+                if (!File.Exists(outputFileName))
                 {
-                    System.IO.File.Copy(fileInfo.FullName, outputFileName);
+                    File.Copy(fileInfo.FullName, outputFileName);
                     fileInfo.Delete();
                 }
             }
 
-            foreach (System.IO.DirectoryInfo subDirInfo in dir.GetDirectories())
+            foreach (DirectoryInfo subDirInfo in dir.GetDirectories())
             {
                 ProcessDir(System.IO.Path.Combine(path, subDirInfo.Name));
                 // Each subfolder is deleted recursively after its files have been processed.
@@ -995,7 +995,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExportObj
         /// <summary>
         /// Mid grey, used when a mesh has no material and as the initial key of the colour lookup.
         /// </summary>
-        private static Autodesk.Revit.DB.Color DEFAULT_COLOR = new Autodesk.Revit.DB.Color(127, 127, 127);
+        private static Color DEFAULT_COLOR = new Color(127, 127, 127);
 
         /// <summary>
         /// Copy coordinates from polymesh nodes

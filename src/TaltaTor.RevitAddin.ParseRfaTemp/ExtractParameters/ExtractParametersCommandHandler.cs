@@ -38,7 +38,7 @@ namespace TaltaTor.RevitAddin.ParseRfaTemp.ExtractParameters
             //revit file information
 
             var filePath = designAutomationData.FilePath;
-            BasicFileInfo basicFileInfo = Autodesk.Revit.DB.BasicFileInfo.Extract(filePath);
+            BasicFileInfo basicFileInfo = BasicFileInfo.Extract(filePath);
 
             RevitFileDto revitFileDto = new RevitFileDto
             {

@@ -12,11 +12,11 @@ internal static class LoadFamilyService
     {
         using (var transaction = new Transaction(doc))
         {
-            Autodesk.Revit.DB.Family? loadedFamily = null;
+            Family? loadedFamily = null;
             transaction.Start("Load Family");
 
             bool loadResult = false;
-            Autodesk.Revit.DB.Family? family = null;
+            Family? family = null;
 
             try
             {
@@ -44,7 +44,7 @@ internal static class LoadFamilyService
 
             var symbolId = loadedFamily.GetFamilySymbolIds().Last();
 
-            var familySymbol = doc.GetElement(symbolId) as Autodesk.Revit.DB.FamilySymbol;
+            var familySymbol = doc.GetElement(symbolId) as FamilySymbol;
             if (familySymbol is null)
                 throw new ProcessExternalEventException(ProcessExternalEventError.FailedLoadFamily);
 
@@ -64,7 +64,7 @@ internal static class LoadFamilyService
             foreach (var type in command.Types!)
             {
                 var loadResult = false;
-                Autodesk.Revit.DB.FamilySymbol? familySymbol = null;
+                FamilySymbol? familySymbol = null;
 
                 try
                 {
@@ -105,18 +105,18 @@ internal static class LoadFamilyService
     }
 
 
-    private static Autodesk.Revit.DB.Family GetFamilyByName(string familyName, Document doc)
+    private static Family GetFamilyByName(string familyName, Document doc)
     {
         var collector = new FilteredElementCollector(doc);
-        collector.OfClass(typeof(Autodesk.Revit.DB.Family));
+        collector.OfClass(typeof(Family));
 
-        return collector.FirstOrDefault(e => e.Name.Equals(familyName)) as Autodesk.Revit.DB.Family;
+        return collector.FirstOrDefault(e => e.Name.Equals(familyName)) as Family;
     }
 
-    private static Autodesk.Revit.DB.FamilySymbol GetFamilySymbolByName(string familySymbolName, string familyName, Document doc)
+    private static FamilySymbol GetFamilySymbolByName(string familySymbolName, string familyName, Document doc)
     {
         var collector = new FilteredElementCollector(doc);
-        collector.OfClass(typeof(Autodesk.Revit.DB.FamilySymbol));
-        return collector.FirstOrDefault(e => e.Name.Equals(familySymbolName) && ((Autodesk.Revit.DB.FamilySymbol)e).FamilyName.Equals(familyName)) as Autodesk.Revit.DB.FamilySymbol;
+        collector.OfClass(typeof(FamilySymbol));
+        return collector.FirstOrDefault(e => e.Name.Equals(familySymbolName) && ((FamilySymbol)e).FamilyName.Equals(familyName)) as FamilySymbol;
     }
 }

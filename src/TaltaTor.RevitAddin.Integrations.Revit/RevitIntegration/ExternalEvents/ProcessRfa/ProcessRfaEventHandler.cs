@@ -72,7 +72,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
     }
 
     private void ParseFile(
-        Autodesk.Revit.ApplicationServices.Application app,
+        Application app,
         EnqueueRfaFilesCommand command,
         int index,
         CancellationToken cancellationToken)
@@ -95,7 +95,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
         try
         {
             var directory = Path.GetDirectoryName(file.FilePath);
-            var outputDirectory = System.IO.Path.Combine(directory, "output");
+            var outputDirectory = Path.Combine(directory, "output");
             Directory.CreateDirectory(outputDirectory);
 
             var handler = new ExtractParametersCommandHandler(true);
@@ -119,7 +119,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
             if (File.Exists(ExpectedTypeCatalogPath(file.FilePath)))
             {
                 // OPEN A PROJECT DOCUMENT
-                document = app.NewProjectDocument(Autodesk.Revit.DB.UnitSystem.Imperial);
+                document = app.NewProjectDocument(UnitSystem.Imperial);
                 using (var newTransaction = new Transaction(document, "Load family"))
                 {
                     newTransaction.Start();
@@ -164,7 +164,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
 
     private string ExportView(Document document, Guid fileId, string outputDirectory)
     {
-        var filePath = System.IO.Path.Combine(outputDirectory, fileId.ToString());
+        var filePath = Path.Combine(outputDirectory, fileId.ToString());
         ImageExportOptions ieo = new ImageExportOptions
         {
             HLRandWFViewsFileType = ImageFileType.PNG,
@@ -190,7 +190,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
 
     private string Export3dPreview(Document document, string outputDirectory, Guid fileId)
     {
-        var path = System.IO.Path.Combine(outputDirectory, $"{fileId}.zip");
+        var path = Path.Combine(outputDirectory, $"{fileId}.zip");
         var view3D = Get3dView(document);
         
         view3D = RevitViewUtils.Setup3dView(document, view3D);
@@ -199,9 +199,9 @@ public class ProcessRfaEventHandler : IExternalEventHandler
             return null;
         }
         
-        var exportPath = System.IO.Path.Combine(outputDirectory, fileId.ToString());
-        var exporter = new TaltaTor.RevitAddin.ParseRfaTemp.ExportObj.ObjExporter(document, exportPath, false);
-        var customExporter = new Autodesk.Revit.DB.CustomExporter(document, exporter);
+        var exportPath = Path.Combine(outputDirectory, fileId.ToString());
+        var exporter = new ObjExporter(document, exportPath, false);
+        var customExporter = new CustomExporter(document, exporter);
         customExporter.ShouldStopOnError = false;
         
         customExporter.Export(view3D);
@@ -213,7 +213,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
 
             foreach (var file in filesToExport)
             {
-                var fullPath = System.IO.Path.Combine(exportPath, file);
+                var fullPath = Path.Combine(exportPath, file);
                 if (File.Exists(fullPath))
                 {
                     archive.CreateEntryFromFile(fullPath, Path.GetFileName(fullPath));
@@ -229,7 +229,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
         return path;
     }
 
-    private Autodesk.Revit.DB.View GetPrintableView(Document document)
+    private View GetPrintableView(Document document)
     {
         var views = new FilteredElementCollector(document)
             .WhereElementIsNotElementType()
@@ -239,7 +239,7 @@ public class ProcessRfaEventHandler : IExternalEventHandler
         return views.OfType<View3D>().FirstOrDefault() ?? views.FirstOrDefault();
     }
     
-    private Autodesk.Revit.DB.View3D Get3dView(Document document)
+    private View3D Get3dView(Document document)
     {
         // Get a 3D View in a printable state
         // This is needed so that the OBJ contains all geometry and via Custom Exporter Adapter

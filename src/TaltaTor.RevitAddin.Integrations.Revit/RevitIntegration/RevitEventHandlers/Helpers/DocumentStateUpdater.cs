@@ -13,7 +13,7 @@ namespace TaltaTor.RevitAddin.Integrations.Revit.RevitIntegration.RevitEventHand
 {
     static class DocumentStateUpdater
     {
-        public static void UpdateDocumentState(Autodesk.Revit.UI.UIApplication uiApplication)
+        public static void UpdateDocumentState(UIApplication uiApplication)
         {
             var documentPath = uiApplication.ActiveUIDocument?.Document?.PathName;
             var documentFileName = documentPath != null ? Path.GetFileName(documentPath) : null;
